@@ -167,42 +167,128 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public int PendDelete(string[] items)
         {
-            throw new NotImplementedException();
+            return PendDelete(items, RecursionType.None);
         }
 
+        /// <summary>
+        /// Pends a delete on each committed file that the workspace has and does not add, in place
+        /// of its edit or rename, keeping its lock, and removes the local file.
+        /// </summary>
         public int PendDelete(string[] items, RecursionType recursion)
         {
-            throw new NotImplementedException();
+            int count = 0;
+            foreach (string item in items)
+            {
+                foreach (ItemView view in match(new ItemSpec(item, recursion), ItemType.File, DeletedState.NonDeleted))
+                {
+                    if (versionOf(view.mServerItem) != 0 && (view.mPendingChange == null || (view.mPendingChange.ChangeType & ChangeType.Add) == 0))
+                    {
+                        PendingChange pendingChange = pendingChangeOf(view);
+                        System.IO.File.Delete(pendingChange.LocalItem);
+                        pendingChange.ServerItem = pendingChange.SourceServerItem;
+                        pendingChange.LocalItem = localItemFor(pendingChange.ServerItem);
+                        pendingChange.ChangeType = ChangeType.Delete | (pendingChange.ChangeType & ChangeType.Lock);
+                        ++count;
+                    }
+                }
+            }
+            return count;
         }
 
+        /// <summary>
+        /// Pends a rename of a committed file that the workspace has; renaming it back to its
+        /// committed path drops the rename. With refuseTakenTarget, a new path that holds an item
+        /// is refused.
+        /// </summary>
         public int PendRename(string oldPath, string newPath, LockLevel lockLevel, bool updateDisk, bool refuseTakenTarget)
         {
-            throw new NotImplementedException();
+            string target = serverItemFor(newPath);
+            List<ItemView> views = match(new ItemSpec(oldPath, RecursionType.None), ItemType.File, DeletedState.NonDeleted);
+            if (target == null || views.Count != 1 || versionOf(views[0].mServerItem) == 0 ||
+                (views[0].mPendingChange != null && (views[0].mPendingChange.ChangeType & (ChangeType.Add | ChangeType.Delete)) != 0) ||
+                (refuseTakenTarget == true && target != views[0].mServerItem && (mServer.mState.isLive(target) == true || match(new ItemSpec(target, RecursionType.None), ItemType.File, DeletedState.NonDeleted).Count > 0)))
+            {
+                return 0;
+            }
+            PendingChange pendingChange = pendingChangeOf(views[0]);
+            string localItem = localItemFor(target);
+            if (updateDisk == true && System.IO.File.Exists(pendingChange.LocalItem) == true)
+            {
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(localItem));
+                System.IO.File.Move(pendingChange.LocalItem, localItem);
+            }
+            pendingChange.ServerItem = target;
+            pendingChange.LocalItem = localItem;
+            pendingChange.ChangeType = target == pendingChange.SourceServerItem ? pendingChange.ChangeType & ~ChangeType.Rename : pendingChange.ChangeType | ChangeType.Rename;
+            setLock(views[0], lockLevel);
+            return 1;
         }
 
         public int SetLock(string item, LockLevel lockLevel)
         {
-            throw new NotImplementedException();
+            return SetLock(new string[] { item }, lockLevel);
         }
 
+        /// <summary>
+        /// Locks or unlocks each item that is on the server or pended for add here. An item locked
+        /// in another workspace can't be locked.
+        /// </summary>
         public int SetLock(string[] items, LockLevel lockLevel)
         {
-            throw new NotImplementedException();
+            int count = 0;
+            foreach (string item in items)
+            {
+                foreach (ItemView view in match(new ItemSpec(item, RecursionType.None), ItemType.File, DeletedState.NonDeleted))
+                {
+                    if (setLock(view, lockLevel) == true)
+                    {
+                        ++count;
+                    }
+                }
+            }
+            return count;
         }
 
         public int Undo(string[] items)
         {
-            throw new NotImplementedException();
+            return Undo(items, true);
         }
 
         public int Undo(string[] items, bool updateDisk)
         {
-            throw new NotImplementedException();
+            List<ItemSpec> itemSpecs = new List<ItemSpec>();
+            foreach (string item in items)
+            {
+                itemSpecs.Add(new ItemSpec(item, RecursionType.None));
+            }
+            return Undo(itemSpecs.ToArray(), updateDisk);
         }
 
+        /// <summary>
+        /// Drops the pending changes on the specs. An undone edit, delete or rename is Replacing or
+        /// Getting, and with updateDisk its local file is put back as the workspace version; an
+        /// undone add or lock leaves the disk alone.
+        /// </summary>
         public int Undo(ItemSpec[] itemSpecs, bool updateDisk)
         {
-            throw new NotImplementedException();
+            PendingChange[] pendingChanges = GetPendingChanges(itemSpecs);
+            foreach (PendingChange pendingChange in pendingChanges)
+            {
+                mData.mPendingChanges.Remove(pendingChange);
+                OperationStatus status = OperationStatus.Undone;
+                if ((pendingChange.ChangeType & ChangeType.Add) == 0 && (pendingChange.ChangeType & (ChangeType.Edit | ChangeType.Delete | ChangeType.Rename)) != 0)
+                {
+                    status = (pendingChange.ChangeType & (ChangeType.Delete | ChangeType.Rename)) != 0 ? OperationStatus.Getting : OperationStatus.Replacing;
+                    if (updateDisk == true)
+                    {
+                        System.IO.File.Delete(pendingChange.LocalItem);
+                        ItemRecord record = mServer.mState.find(pendingChange.SourceServerItem);
+                        ServerState.writeLocal(localItemFor(pendingChange.SourceServerItem), record.atChangeset(versionOf(pendingChange.SourceServerItem)).mContent);
+                    }
+                }
+                mServer.raiseUndonePendingChange(new PendingChangeEventArgs(pendingChange, status, updateDisk == true && status != OperationStatus.Undone));
+            }
+            return pendingChanges.Length;
         }
 
         public PendingChange[] GetPendingChanges(string[] items)
@@ -410,6 +496,30 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 mData.mPendingChanges.Add(view.mPendingChange);
             }
             return view.mPendingChange;
+        }
+
+        /// <summary>
+        /// Sets the view's lock level; false when another workspace holds the lock.
+        /// </summary>
+        private bool setLock(ItemView view, LockLevel lockLevel)
+        {
+            if (lockLevel == LockLevel.Checkin)
+            {
+                if (mServer.mState.lockOwner(view.mServerItem, mData) != null)
+                {
+                    return false;
+                }
+                pendingChangeOf(view).ChangeType |= ChangeType.Lock;
+            }
+            else if (lockLevel == LockLevel.None && view.mPendingChange != null)
+            {
+                view.mPendingChange.ChangeType &= ~ChangeType.Lock;
+            }
+            if (view.mPendingChange != null && view.mPendingChange.ChangeType == ChangeType.None)
+            {
+                mData.mPendingChanges.Remove(view.mPendingChange);
+            }
+            return true;
         }
 
         private Conflict findConflict(string serverItem)
