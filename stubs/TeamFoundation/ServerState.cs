@@ -176,11 +176,5 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             }
             return recursion == RecursionType.Full || serverItem.IndexOf('/', folder.Length + 1) < 0;
         }
-
-        public static void writeLocal(string localItem, byte[] content)
-        {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(localItem));
-            System.IO.File.WriteAllBytes(localItem, content);
-        }
     }
 }

@@ -282,8 +282,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     if (updateDisk == true)
                     {
                         System.IO.File.Delete(pendingChange.LocalItem);
-                        ItemRecord record = mServer.mState.find(pendingChange.SourceServerItem);
-                        ServerState.writeLocal(localItemFor(pendingChange.SourceServerItem), record.atChangeset(versionOf(pendingChange.SourceServerItem)).mContent);
+                        string serverItem = pendingChange.SourceServerItem;
+                        putVersion(serverItem, localItemFor(serverItem), mServer.mState.find(serverItem).atChangeset(versionOf(serverItem)));
                     }
                 }
                 mServer.raiseUndonePendingChange(new PendingChangeEventArgs(pendingChange, status, updateDisk == true && status != OperationStatus.Undone));
@@ -368,9 +368,47 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             return state.mChangesets.Count;
         }
 
+        /// <summary>
+        /// Brings each file of the requests to the requested version, with one Getting event and
+        /// one operation handed to the callback per file. A file with a pending change based on an
+        /// older version, or a local file in the way of a new one, becomes a conflict and is left
+        /// alone. With Preview nothing changes. A cancel stops it before the next file.
+        /// </summary>
         public void Get(GetRequest[] requests, GetOptions options, GetFilterCallback filterCallback, object userData)
         {
-            throw new NotImplementedException();
+            foreach (GetRequest request in requests)
+            {
+                foreach (ItemView view in match(request.mItemSpec, ItemType.File, DeletedState.Any))
+                {
+                    if (mServer.mState.mCanceled == true)
+                    {
+                        mServer.mState.mCanceled = false;
+                        throw new OperationCanceledException("The get was canceled.");
+                    }
+                    int version = versionOf(view.mServerItem);
+                    ItemVersion target = view.mRecord == null ? null : view.mRecord.atChangeset(request.mVersion.changesetFor(view.mServerItem));
+                    if (target == null || target.mChangesetId == version || (target.mDeleted == true && version == 0))
+                    {
+                        continue;
+                    }
+                    ChangeType yourChange = view.mPendingChange == null ? ChangeType.None : view.mPendingChange.ChangeType & ~ChangeType.Lock;
+                    OperationStatus status = target.mDeleted == true ? OperationStatus.Deleting : (version == 0 ? OperationStatus.Getting : OperationStatus.Replacing);
+                    if (yourChange != ChangeType.None || (version == 0 && System.IO.File.Exists(view.mLocalItem) == true))
+                    {
+                        status = OperationStatus.Conflict;
+                    }
+                    filterCallback(this, new ILocalUpdateOperation[] { new LocalUpdateOperation() }, userData);
+                    if (options != GetOptions.Preview && status != OperationStatus.Conflict)
+                    {
+                        putVersion(view.mServerItem, view.mLocalItem, target);
+                    }
+                    else if (options != GetOptions.Preview && findConflict(view.mServerItem) == null)
+                    {
+                        mData.mConflicts.Add(new Conflict(view.mServerItem, view.mWorkspaceItem, view.mLocalItem, version, yourChange));
+                    }
+                    mServer.raiseGetting(new GettingEventArgs(status, status == OperationStatus.Deleting ? null : view.mLocalItem, view.mLocalItem));
+                }
+            }
         }
 
         public Conflict[] QueryConflicts(string[] paths, bool recursive)
@@ -390,9 +428,33 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             return conflicts.ToArray();
         }
 
+        /// <summary>
+        /// AcceptYours keeps the local file and pending change and takes the newest version as
+        /// their base; AcceptTheirs puts the newest version in place of both; OverwriteLocal puts
+        /// it in place of the local file.
+        /// </summary>
         public void ResolveConflict(Conflict conflict)
         {
-            throw new NotImplementedException();
+            if (conflict.Resolution == Resolution.None)
+            {
+                return;
+            }
+            ItemVersion latest = mServer.mState.find(conflict.mServerItem).latest();
+            if (conflict.Resolution == Resolution.AcceptYours)
+            {
+                mData.mVersions[conflict.mServerItem] = latest.mChangesetId;
+            }
+            else
+            {
+                if (conflict.Resolution == Resolution.AcceptTheirs)
+                {
+                    mData.mPendingChanges.Remove(findPendingChange(conflict.mServerItem));
+                }
+                putVersion(conflict.mServerItem, conflict.TargetLocalItem, latest);
+            }
+            conflict.IsResolved = true;
+            mData.mConflicts.Remove(conflict);
+            mServer.raiseResolvedConflict(new ResolvedConflictEventArgs(conflict));
         }
 
         /// <summary>
@@ -520,6 +582,24 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 mData.mPendingChanges.Remove(view.mPendingChange);
             }
             return true;
+        }
+
+        /// <summary>
+        /// Makes the local file and the workspace's version those of the item's version.
+        /// </summary>
+        private void putVersion(string serverItem, string localItem, ItemVersion version)
+        {
+            if (version.mDeleted == true)
+            {
+                System.IO.File.Delete(localItem);
+                mData.mVersions.Remove(serverItem);
+            }
+            else
+            {
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(localItem));
+                System.IO.File.WriteAllBytes(localItem, version.mContent);
+                mData.mVersions[serverItem] = version.mChangesetId;
+            }
         }
 
         private Conflict findConflict(string serverItem)
