@@ -784,7 +784,7 @@ namespace tfsclient
                 HashSet<string> localFiles = new HashSet<string>();
                 foreach (string path in items)
                 {
-                    if (System.IO.File.Exists(path) == true)
+                    if (System.IO.File.Exists(path) == true || System.IO.Directory.Exists(path) == true)
                     {
                         if ((System.IO.File.GetAttributes(path) & System.IO.FileAttributes.Directory) == 0)
                         {
@@ -799,7 +799,7 @@ namespace tfsclient
                             string[] listOfLocalFiles = System.IO.Directory.GetFiles(path, "", System.IO.SearchOption.AllDirectories);
                             foreach (string file in listOfLocalFiles)
                             {
-                                System.IO.FileInfo fileInfo = new System.IO.FileInfo(path);
+                                System.IO.FileInfo fileInfo = new System.IO.FileInfo(file);
                                 if (!localFiles.Contains(fileInfo.FullName))
                                 {
                                     localFiles.Add(fileInfo.FullName);
