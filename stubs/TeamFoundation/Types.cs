@@ -90,14 +90,14 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
     public class ItemSpec
     {
-        public ItemSpec(string item, RecursionType recursionType)
-        {
-            Item = item;
-            RecursionType = recursionType;
-        }
+        internal string mItem;
+        internal RecursionType mRecursion;
 
-        public string Item { get; private set; }
-        public RecursionType RecursionType { get; private set; }
+        public ItemSpec(string item, RecursionType recursion)
+        {
+            mItem = item;
+            mRecursion = recursion;
+        }
     }
 
     /// <summary>

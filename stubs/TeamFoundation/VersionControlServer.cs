@@ -83,7 +83,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             ExtendedItem[][] result = new ExtendedItem[itemSpecs.Length][];
             for (int i = 0; i < itemSpecs.Length; ++i)
             {
-                Workspace workspace = workspaceMapping(itemSpecs[i].Item);
+                Workspace workspace = workspaceMapping(itemSpecs[i].mItem);
                 result[i] = workspace == null ? new ExtendedItem[0] : workspace.GetExtendedItems(new ItemSpec[] { itemSpecs[i] }, deletedState, itemType)[0];
             }
             return result;

@@ -249,19 +249,14 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             return count;
         }
 
-        public int Undo(string[] items)
+        public void Undo(string[] items)
         {
-            return Undo(items, true);
+            Undo(items, true);
         }
 
-        public int Undo(string[] items, bool updateDisk)
+        public void Undo(string[] items, bool updateDisk)
         {
-            List<ItemSpec> itemSpecs = new List<ItemSpec>();
-            foreach (string item in items)
-            {
-                itemSpecs.Add(new ItemSpec(item, RecursionType.None));
-            }
-            return Undo(itemSpecs.ToArray(), updateDisk);
+            Undo(itemSpecsOf(items), updateDisk);
         }
 
         /// <summary>
@@ -269,7 +264,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         /// Getting, and with updateDisk its local file is put back as the workspace version; an
         /// undone add or lock leaves the disk alone.
         /// </summary>
-        public int Undo(ItemSpec[] itemSpecs, bool updateDisk)
+        public void Undo(ItemSpec[] itemSpecs, bool updateDisk)
         {
             PendingChange[] pendingChanges = GetPendingChanges(itemSpecs);
             foreach (PendingChange pendingChange in pendingChanges)
@@ -288,17 +283,11 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 }
                 mServer.raiseUndonePendingChange(new PendingChangeEventArgs(pendingChange, status, updateDisk == true && status != OperationStatus.Undone));
             }
-            return pendingChanges.Length;
         }
 
         public PendingChange[] GetPendingChanges(string[] items)
         {
-            List<ItemSpec> itemSpecs = new List<ItemSpec>();
-            foreach (string item in items)
-            {
-                itemSpecs.Add(new ItemSpec(item, RecursionType.None));
-            }
-            return GetPendingChanges(itemSpecs.ToArray());
+            return GetPendingChanges(itemSpecsOf(items));
         }
 
         public PendingChange[] GetPendingChanges(ItemSpec[] itemSpecs)
@@ -327,7 +316,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         /// the local files, and releases their locks. Throws, checking nothing in, while one of them
         /// has a conflict or is based on an older version than the newest.
         /// </summary>
-        public int CheckIn(WorkspaceCheckInParameters checkInParameters)
+        public void CheckIn(WorkspaceCheckInParameters checkInParameters)
         {
             ServerState state = mServer.mState;
             PendingChange[] pendingChanges = GetPendingChanges(checkInParameters.mItemSpecs);
@@ -360,12 +349,10 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     mData.mVersions[pendingChange.ServerItem] = state.mChangesets.Count + 1;
                 }
             }
-            if (changeset.mChanges.Count == 0)
+            if (changeset.mChanges.Count > 0)
             {
-                return 0;
+                state.mChangesets.Add(changeset);
             }
-            state.mChangesets.Add(changeset);
-            return state.mChangesets.Count;
         }
 
         /// <summary>
@@ -530,6 +517,16 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             return false;
         }
 
+        private static ItemSpec[] itemSpecsOf(string[] items)
+        {
+            ItemSpec[] itemSpecs = new ItemSpec[items.Length];
+            for (int i = 0; i < items.Length; ++i)
+            {
+                itemSpecs[i] = new ItemSpec(items[i], RecursionType.None);
+            }
+            return itemSpecs;
+        }
+
         private static string fullLocalPath(string path)
         {
             return System.IO.Path.GetFullPath(path).TrimEnd(System.IO.Path.DirectorySeparatorChar);
@@ -622,7 +619,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         private List<ItemView> match(ItemSpec itemSpec, ItemType itemType, DeletedState deletedState)
         {
             List<ItemView> views = new List<ItemView>();
-            string serverItem = serverItemFor(itemSpec.Item);
+            string serverItem = serverItemFor(itemSpec.mItem);
             if (serverItem == null)
             {
                 return views;
@@ -643,7 +640,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 ItemType viewType = view.mRecord == null ? ItemType.File : view.mRecord.mType;
                 bool deleted = view.mRecord != null && view.mRecord.latest().mDeleted == true && view.mPendingChange == null;
                 return viewType != itemType || view.mLocalItem == null || (deleted == true && deletedState != DeletedState.Any) ||
-                    ServerState.matches(view.mWorkspaceItem, serverItem, itemSpec.RecursionType) == false;
+                    ServerState.matches(view.mWorkspaceItem, serverItem, itemSpec.mRecursion) == false;
             });
             views.Sort(delegate (ItemView first, ItemView second) { return string.CompareOrdinal(first.mWorkspaceItem, second.mWorkspaceItem); });
             return views;
