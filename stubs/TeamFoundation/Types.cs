@@ -1,6 +1,7 @@
 // Stand-in for the Team Foundation version-control client: the enums and small types that src/
 // uses, with only the members it calls. See ../../README.md and ServerState.cs.
 using System;
+using System.Collections.Generic;
 
 namespace Microsoft.TeamFoundation.VersionControl.Client
 {
@@ -310,7 +311,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
     public class Changeset
     {
-        internal System.Collections.Generic.List<Change> mChanges = new System.Collections.Generic.List<Change>();
+        internal List<Change> mChanges = new List<Change>();
 
         public Change[] Changes
         {
