@@ -34,6 +34,11 @@ namespace tfsclient
         /// </summary>
         private List<string> mPendingChangesUndoneWithDiskUpdate = new List<string>();
         private List<string> mPendingChangesUndoneWithNoDiskUpdate = new List<string>();
+        /// <summary>
+        /// The server object of the latest workspace operation per server URL, whose Canceled flag
+        /// that operation reads. Set by getVersionControlServerAndWorkspace.
+        /// </summary>
+        private Dictionary<string, VersionControlServer> mVersionControlServers = new Dictionary<string, VersionControlServer>();
 
         public TFS() { }
 
@@ -817,6 +822,12 @@ namespace tfsclient
                 {
                     foreach (ExtendedItem extendedItem in extendedItemArr)
                     {
+                        // An item with no local path is not mapped here, so there is nothing to
+                        // reconcile.
+                        if (string.IsNullOrEmpty(extendedItem.LocalItem) == true)
+                        {
+                            continue;
+                        }
                         System.IO.FileInfo fileInfo = new System.IO.FileInfo(extendedItem.LocalItem);
                         SourceControlFileStat.Action fileAction = SourceControlFileStat.ActionFromChangeType(extendedItem.ChangeType);
                         // A missing local file, an item outside the workspace, or a pending action
@@ -877,7 +888,7 @@ namespace tfsclient
                 }
                 if (filesToDelete.Count > 0)
                 {
-                    List<string> fileTypes = filesOfFileType(filesToCheckout, exclusiveCheckoutFileTypes);
+                    List<string> fileTypes = filesOfFileType(filesToDelete, exclusiveCheckoutFileTypes);
                     workspace.PendDelete(filesToDelete.ToArray(), RecursionType.None);
                     if (fileTypes.Count > 0)
                     {
@@ -1584,6 +1595,10 @@ namespace tfsclient
             try
             {
                 VersionControlServer vcServer = getVersionControlServer(fullServerURL);
+                if (mVersionControlServers.ContainsKey(fullServerURL) == true)
+                {
+                    vcServer = mVersionControlServers[fullServerURL];
+                }
                 vcServer.Canceled = true;
             }
             catch (Exception e)
@@ -2085,6 +2100,7 @@ namespace tfsclient
         private void getVersionControlServerAndWorkspace(string fullServerURL, string workspaceName, out VersionControlServer vcServer, out Workspace workspace)
         {
             vcServer = getVersionControlServer(fullServerURL);
+            mVersionControlServers[fullServerURL] = vcServer;
             WorkspaceInfo workspaceInfo = Workstation.Current.GetLocalWorkspaceInfo(vcServer, workspaceName, vcServer.AuthorizedUser);
             if (workspaceInfo == null)
             {

@@ -40,14 +40,16 @@ namespace tfsclient.Tests
         }
 
         [Fact]
-        public void ReconcileOfflineWorkLocksAChangedFileOfAnExclusiveType()
+        public void ReconcileOfflineWorkLocksChangedAndDeletedFilesOfAnExclusiveType()
         {
             using (Host host = new Host())
             {
                 string[] files = new string[] { host.path("ws/sub/changed.png"), host.path("ws/deleted.txt"), host.path("ws/same.txt"), host.path("ws/sub/new.txt") };
-                List<SourceControlFileStat> records = reconcile(host, files, new string[] { ".png" });
+                List<SourceControlFileStat> records = reconcile(host, files, new string[] { ".png", ".txt" });
                 Assert.Equal(SourceControlFileStat.Action.Edit, Host.find(records, host.path("ws/sub/changed.png")).mAction);
                 Assert.True(Host.find(records, host.path("ws/sub/changed.png")).mLocked);
+                Assert.Equal(SourceControlFileStat.Action.Delete, Host.find(records, host.path("ws/deleted.txt")).mAction);
+                Assert.True(Host.find(records, host.path("ws/deleted.txt")).mLocked);
                 Assert.Equal(SourceControlFileStat.Action.Add, Host.find(records, host.path("ws/sub/new.txt")).mAction);
             }
         }
