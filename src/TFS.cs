@@ -1065,7 +1065,6 @@ namespace tfsclient
         public void createWorkspace(string fullServerURL, string workspaceFormString, out string errorMessage)
         {
             errorMessage = "";
-            ArrayList tfsSourceControlFileStatArray = new ArrayList();
 
             try
             {
@@ -1142,11 +1141,11 @@ namespace tfsclient
                     VersionControlServer vcServer = getVersionControlServer(fullServerURL);
 
                     ItemSet items = vcServer.GetItems(path, RecursionType.Full);
-                    foreach (Item subItems in items.Items)
+                    foreach (Item subItem in items.Items)
                     {
                         SourceControlFileStat fileStat = new SourceControlFileStat();
-                        fileStat.mDepotFile = subItems.ServerItem;
-                        fileStat.mHeadRevision = subItems.ChangesetId;
+                        fileStat.mDepotFile = subItem.ServerItem;
+                        fileStat.mHeadRevision = subItem.ChangesetId;
 
                         IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(fileStat));
                         System.Runtime.InteropServices.Marshal.StructureToPtr(fileStat, ptr, false);
@@ -1172,7 +1171,7 @@ namespace tfsclient
         public void listFolders(string fullServerURL, string path, out IEnumerator array, out string errorMessage)
         {
             errorMessage = "";
-            ArrayList tfsSourceControlFileStatArray = new ArrayList();
+            ArrayList unmanagedArray = new ArrayList();
 
             try
             {
@@ -1182,7 +1181,7 @@ namespace tfsclient
                     foreach (TeamProject teamProject in vcServer.GetAllTeamProjects(true))
                     {
                         IntPtr ptr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(fullServerURL + "/" + teamProject.Name);
-                        tfsSourceControlFileStatArray.Add(ptr);
+                        unmanagedArray.Add(ptr);
                     }
                 }
                 else
@@ -1195,7 +1194,7 @@ namespace tfsclient
                         if (subItem.ItemType == ItemType.Folder && subItem.ServerItem != path)
                         {
                             IntPtr ptr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(subItem.ServerItem);
-                            tfsSourceControlFileStatArray.Add(ptr);
+                            unmanagedArray.Add(ptr);
                         }
                     }
                 }
@@ -1206,7 +1205,7 @@ namespace tfsclient
             }
             finally
             {
-                array = tfsSourceControlFileStatArray.GetEnumerator();
+                array = unmanagedArray.GetEnumerator();
             }
         }
 
@@ -1335,7 +1334,7 @@ namespace tfsclient
             {
                 VersionControlServer vcServer = getVersionControlServer(fullServerURL);
 
-                Microsoft.TeamFoundation.VersionControl.Client.Item fileItem = vcServer.GetItem(fileToPrint, new ChangesetVersionSpec(changesetNumber), DeletedState.Any);
+                Item fileItem = vcServer.GetItem(fileToPrint, new ChangesetVersionSpec(changesetNumber), DeletedState.Any);
                 if (fileItem.DeletionId == 0)
                 {
                     vcServer.DownloadFile(fileToPrint, fileItem.DeletionId, new ChangesetVersionSpec(changesetNumber), destinationFile);
@@ -1671,7 +1670,7 @@ namespace tfsclient
             if (item != null && item.Length > 0)
             {
                 IDictionary<string, SourceControlFileStat> fileStatDict = new Dictionary<string, SourceControlFileStat>();
-                IDictionary<int, List<string>> fileHeadRevsion = new Dictionary<int, List<string>>();
+                IDictionary<int, List<string>> fileHeadRevisions = new Dictionary<int, List<string>>();
 
                 ItemSpec[] itemSpecArr = new ItemSpec[1];
                 itemSpecArr[0] = new ItemSpec(item, RecursionType.None);
@@ -1694,11 +1693,11 @@ namespace tfsclient
                         fileStat.mLocked = (extendedItem.ChangeType & ChangeType.Lock) != 0;
                         fileStat.mOtherUserStatListString = "";
 
-                        if (fileHeadRevsion.ContainsKey(extendedItem.VersionLatest) == false)
+                        if (fileHeadRevisions.ContainsKey(extendedItem.VersionLatest) == false)
                         {
-                            fileHeadRevsion.Add(extendedItem.VersionLatest, new List<string>());
+                            fileHeadRevisions.Add(extendedItem.VersionLatest, new List<string>());
                         }
-                        fileHeadRevsion[extendedItem.VersionLatest].Add(extendedItem.TargetServerItem);
+                        fileHeadRevisions[extendedItem.VersionLatest].Add(extendedItem.TargetServerItem);
                         if (fileStatDict.ContainsKey(extendedItem.TargetServerItem) == false)
                         {
                             fileStatDict.Add(extendedItem.TargetServerItem, fileStat);
@@ -1716,11 +1715,11 @@ namespace tfsclient
                             movedFromFileStat.mLocked = (extendedItem.ChangeType & ChangeType.Lock) != 0;
                             movedFromFileStat.mOtherUserStatListString = "";
 
-                            if (fileHeadRevsion.ContainsKey(extendedItem.VersionLatest) == false)
+                            if (fileHeadRevisions.ContainsKey(extendedItem.VersionLatest) == false)
                             {
-                                fileHeadRevsion.Add(extendedItem.VersionLatest, new List<string>());
+                                fileHeadRevisions.Add(extendedItem.VersionLatest, new List<string>());
                             }
-                            fileHeadRevsion[extendedItem.VersionLatest].Add(extendedItem.SourceServerItem);
+                            fileHeadRevisions[extendedItem.VersionLatest].Add(extendedItem.SourceServerItem);
                             if (fileStatDict.ContainsKey(extendedItem.SourceServerItem) == false)
                             {
                                 fileStatDict.Add(extendedItem.SourceServerItem, movedFromFileStat);
@@ -1754,14 +1753,14 @@ namespace tfsclient
 
                 if (includeHeadAction == true)
                 {
-                    foreach (int beVersion in fileHeadRevsion.Keys)
+                    foreach (int beVersion in fileHeadRevisions.Keys)
                     {
                         if (beVersion != 0)
                         {
                             Changeset backendHeadChangeset = ws.VersionControlServer.GetChangeset(beVersion, true, false, true);
-                            for (int i = 0; i < fileHeadRevsion[beVersion].Count; ++i)
+                            for (int i = 0; i < fileHeadRevisions[beVersion].Count; ++i)
                             {
-                                string beItem = fileHeadRevsion[beVersion][i];
+                                string beItem = fileHeadRevisions[beVersion][i];
                                 foreach (Change change in backendHeadChangeset.Changes)
                                 {
                                     if (change.Item.ItemType != ItemType.Folder && change.Item.ServerItem == beItem)
@@ -1832,7 +1831,7 @@ namespace tfsclient
             if (items != null && items.Length > 0)
             {
                 IDictionary<string, SourceControlFileStat> fileStatDict = new Dictionary<string, SourceControlFileStat>();
-                IDictionary<int, List<string>> fileHeadRevsion = new Dictionary<int, List<string>>();
+                IDictionary<int, List<string>> fileHeadRevisions = new Dictionary<int, List<string>>();
 
                 List<ItemSpec> itemSpecList = new List<ItemSpec>();
                 foreach (string itemSpec in items)
@@ -1864,11 +1863,11 @@ namespace tfsclient
 
                         // Server paths are grouped by head changeset, so each changeset is fetched
                         // only once when head actions are wanted.
-                        if (fileHeadRevsion.ContainsKey(extendedItem.VersionLatest) == false)
+                        if (fileHeadRevisions.ContainsKey(extendedItem.VersionLatest) == false)
                         {
-                            fileHeadRevsion.Add(extendedItem.VersionLatest, new List<string>());
+                            fileHeadRevisions.Add(extendedItem.VersionLatest, new List<string>());
                         }
-                        fileHeadRevsion[extendedItem.VersionLatest].Add(extendedItem.TargetServerItem);
+                        fileHeadRevisions[extendedItem.VersionLatest].Add(extendedItem.TargetServerItem);
                         // The first record for a server path wins, and a later extended item for
                         // the same path is dropped.
                         if (fileStatDict.ContainsKey(extendedItem.TargetServerItem) == false)
@@ -1890,11 +1889,11 @@ namespace tfsclient
                             movedFromFileStat.mLocked = (extendedItem.ChangeType & ChangeType.Lock) != 0;
                             movedFromFileStat.mOtherUserStatListString = "";
 
-                            if (fileHeadRevsion.ContainsKey(extendedItem.VersionLatest) == false)
+                            if (fileHeadRevisions.ContainsKey(extendedItem.VersionLatest) == false)
                             {
-                                fileHeadRevsion.Add(extendedItem.VersionLatest, new List<string>());
+                                fileHeadRevisions.Add(extendedItem.VersionLatest, new List<string>());
                             }
-                            fileHeadRevsion[extendedItem.VersionLatest].Add(extendedItem.SourceServerItem);
+                            fileHeadRevisions[extendedItem.VersionLatest].Add(extendedItem.SourceServerItem);
                             // A record already present for the source path is replaced only when
                             // it shows no pending action. One that has an action is kept.
                             if (fileStatDict.ContainsKey(extendedItem.SourceServerItem) == false)
@@ -1934,7 +1933,7 @@ namespace tfsclient
 
                 if (includeHeadAction == true)
                 {
-                    foreach (int beVersion in fileHeadRevsion.Keys)
+                    foreach (int beVersion in fileHeadRevisions.Keys)
                     {
                         // Version 0 means the item has no committed version on the server, so
                         // there is no changeset to look in.
@@ -1944,9 +1943,9 @@ namespace tfsclient
                             // the exact server path sets the head action, and folder changes are
                             // skipped.
                             Changeset backendHeadChangeset = ws.VersionControlServer.GetChangeset(beVersion, true, false, true);
-                            for (int i = 0; i < fileHeadRevsion[beVersion].Count; ++i)
+                            for (int i = 0; i < fileHeadRevisions[beVersion].Count; ++i)
                             {
-                                string beItem = fileHeadRevsion[beVersion][i];
+                                string beItem = fileHeadRevisions[beVersion][i];
                                 foreach (Change change in backendHeadChangeset.Changes)
                                 {
                                     if (change.Item.ItemType != ItemType.Folder && change.Item.ServerItem == beItem)
