@@ -102,32 +102,32 @@ namespace tfsclient
 
             string delim = ": ";
 
-            string[] sections = workspaceFormString.Split(new char[]{'\n'});
+            string[] lines = workspaceFormString.Split(new char[]{'\n'});
 
-            for (int i = 0; i < sections.Length; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
                 // The value is everything after the first space, which only fits single-word keys:
                 // "Owner: x" gives "x". A line with no space yields the whole line, since IndexOf
                 // returns -1 and adding 1 gives 0.
-                string value = sections[i].Substring(sections[i].IndexOf(' ') + 1);
+                string value = lines[i].Substring(lines[i].IndexOf(' ') + 1);
 
-                if (sections[i].StartsWith("WorkspaceName" + delim))
+                if (lines[i].StartsWith("WorkspaceName" + delim))
                 {
                     retVal.mWorkspaceName = value;
                 }
-                else if (sections[i].StartsWith("ServerPath" + delim))
+                else if (lines[i].StartsWith("ServerPath" + delim))
                 {
                     retVal.mServerPath = value;
                 }
-                else if (sections[i].StartsWith("Owner" + delim))
+                else if (lines[i].StartsWith("Owner" + delim))
                 {
                     retVal.mOwner = value;
                 }
-                else if (sections[i].StartsWith("ComputerName" + delim))
+                else if (lines[i].StartsWith("ComputerName" + delim))
                 {
                     retVal.mComputerName = value;
                 }
-                else if (sections[i].StartsWith("Location"  + delim))
+                else if (lines[i].StartsWith("Location"  + delim))
                 {
                     // Anything but exactly "Local" reads as Server, matching the writer's two-way
                     // mapping.
@@ -140,7 +140,7 @@ namespace tfsclient
                         retVal.mLocation = WorkspaceDescription.Location.Server;
                     }
                 }
-                else if (sections[i].StartsWith("FileTime" + delim))
+                else if (lines[i].StartsWith("FileTime" + delim))
                 {
                     if (value == "Current")
                     {
@@ -151,22 +151,22 @@ namespace tfsclient
                         retVal.mFileTime = WorkspaceDescription.FileTime.Checkin;
                     }
                 }
-                else if (sections[i].StartsWith("Comment" + delim))
+                else if (lines[i].StartsWith("Comment" + delim))
                 {
                     retVal.mComment = value;
                 }
-                else if (sections[i].StartsWith("Working Folders:"))
+                else if (lines[i].StartsWith("Working Folders:"))
                 {
                     List<WorkspaceDescription.WorkingFolder> workingFoldersList = new List<WorkingFolder>();
 
                     // Step past the header onto the first Status line.
                     i++;
 
-                    for (; i+2 < sections.Length; i+=3)
+                    for (; i+2 < lines.Length; i+=3)
                     {
-                        if (!sections[i].StartsWith("Status" + delim) ||
-                            !sections[i+1].StartsWith("Source Control Folder" + delim) ||
-                            !sections[i+2].StartsWith("Local Folder" + delim))
+                        if (!lines[i].StartsWith("Status" + delim) ||
+                            !lines[i+1].StartsWith("Source Control Folder" + delim) ||
+                            !lines[i+2].StartsWith("Local Folder" + delim))
                         {
                             break;
                         }
@@ -174,12 +174,12 @@ namespace tfsclient
                         // Every field is assigned below before the struct is added.
                         WorkspaceDescription.WorkingFolder workingFolder;
 
-                        string statusValue = sections[i].Substring(sections[i].IndexOf(' ') + 1);
+                        string statusValue = lines[i].Substring(lines[i].IndexOf(' ') + 1);
                         workingFolder.mStatus = statusValue == "Active" ? WorkingFolder.Status.Active : WorkingFolder.Status.Cloaked;
                         // This label contains spaces, so the first-space split would leave
                         // "Control Folder: ...". The label is removed with Replace instead.
-                        workingFolder.mSourceControlFolder = sections[i+1].Replace("Source Control Folder" + delim, "");
-                        workingFolder.mLocalFolder = sections[i+2].Replace("Local Folder" + delim, "");
+                        workingFolder.mSourceControlFolder = lines[i+1].Replace("Source Control Folder" + delim, "");
+                        workingFolder.mLocalFolder = lines[i+2].Replace("Local Folder" + delim, "");
 
                         workingFoldersList.Add(workingFolder);
                     }
